@@ -183,13 +183,13 @@ namespace PATCHTEST004
                 {
                     if (dc.DataType.Name == "DateTime")
                     {
+                        // An empty date stays NULL; otherwise only the date part is kept, year first.
                         if (dr[dc.ColumnName].ToString().Length <= 0)
                         {
-                            dr[dc.ColumnName] = 0;
+                            sVALUES += "NULL, ";
                         }
-                        // Keeps only the first 10 characters, the date part; a value of 10 or
-                        // fewer characters throws.
-                        sVALUES += "DATETIME('" + dr[dc.ColumnName].ToString().Remove(10) + "'), ";
+                        else
+                            sVALUES += "DATETIME('" + ((DateTime)dr[dc.ColumnName]).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + "'), ";
                     }
                     else if (dc.DataType.Name != "String")
                     {

@@ -72,12 +72,13 @@ public class PatchTests
     {
         string dir = NewDir();
         Q(dir, "mdb", "INSERT INTO TB_MSPATCH VALUES ('T_NEW', 'A'), ('T_EMPTY', 'A'), ('T_OLD', 'A');");
-        Q(dir, "from", "CREATE TABLE T_NEW (ID INTEGER, NM TEXT, DT DATETIME); INSERT INTO T_NEW VALUES (1, 'it''s', '2024-03-05 13:14:15');"
+        Q(dir, "from", "CREATE TABLE T_NEW (ID INTEGER, NM TEXT, DT DATETIME); INSERT INTO T_NEW VALUES (1, 'it''s', '2024-03-05 13:14:15'), (2, 'x', NULL);"
             + "CREATE TABLE T_EMPTY (A TEXT); CREATE TABLE T_OLD (A TEXT, B TEXT); INSERT INTO T_OLD VALUES ('f', 'f');");
         Q(dir, "to", "CREATE TABLE T_OLD (A TEXT); INSERT INTO T_OLD VALUES ('t');");
         Run(dir, 0);
-        DataRow row = Q(dir, "to", "SELECT ID, NM, CAST(DT AS TEXT) FROM T_NEW").Rows.Cast<DataRow>().Single();
-        Assert.Equal(new object[] { 1L, "it's", "2024-03-05 00:00:00" }, row.ItemArray);
+        DataTable rows = Q(dir, "to", "SELECT ID, NM, CAST(DT AS TEXT) FROM T_NEW ORDER BY ID");
+        Assert.Equal(new object[] { 1L, "it's", "2024-03-05 00:00:00" }, rows.Rows[0].ItemArray);
+        Assert.Equal(new object[] { 2L, "x", DBNull.Value }, rows.Rows[1].ItemArray);
         Assert.Empty(Q(dir, "to", "SELECT * FROM T_EMPTY").Rows);
         DataTable old = Q(dir, "to", "SELECT * FROM T_OLD");
         Assert.Equal("t", old.Rows.Cast<DataRow>().Single()[0]);
