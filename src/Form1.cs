@@ -20,7 +20,6 @@ namespace PATCHTEST004
         private string _to = "to";
         
         private string _mdb = "mdb";
-        private string _temp = "temp";
 
         public Form1()
         {
@@ -56,7 +55,6 @@ namespace PATCHTEST004
                 else if (dr["AU_FG"].ToString() == "U")
                 {
                     string tableName = dr["DF_NM"].ToString();
-                    DataTable dt1 =_dc.GetData(tableName, _to);
                     // Target rows are copied into the source table first, because the drop below
                     // would otherwise lose them.
                     InsertData(tableName, _dc.GetData(tableName, _to), _from);
