@@ -138,10 +138,9 @@ namespace PATCHTEST004
 
         public DataTable GetList(string sNowVer)
         {
-            string strSQL = string.Format("SELECT * FROM TB_MSPATCH");
+            string strSQL = "SELECT * FROM TB_MSPATCH";
             string filename = _dc.SelectDB("from");
-            DataTable dt = _dc.GetData(strSQL, filename);
-            return dt;
+            return _dc.GetData(strSQL, filename);
         }
       
         public string GetNowVer()
@@ -204,7 +203,7 @@ namespace PATCHTEST004
                 sVALUES = sVALUES.Substring(0, sVALUES.Length - 2) + ") ";
                 sSQL += sVALUES + ";";
             }
-            _dc.PlayDB(sSQL.ToString(), fromto);
+            _dc.PlayDB(sSQL, fromto);
 
         }
         
